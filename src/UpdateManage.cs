@@ -1,4 +1,3 @@
-using ManagerCenter.Multilingual;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +24,7 @@ namespace VS802_Update
         /// <summary>
         /// 广播IP
         /// </summary>
-        const string BROCAST_IP = "255.255.255.255";
+        public static string BROCAST_IP = "255.255.255.255";
 
         public Device_Search_Finish_Delegate        device_search_deal;
         public Device_Search_Progress_Delegate      device_search_progress;
@@ -337,6 +336,7 @@ namespace VS802_Update
                 case 3:
                     break;
                 case 4:
+                    developer_flag = false;
                     if (developer_callback != null)
                     {
                         developer_callback(developer_dest_ip,developer_dest_addr,developer_type, false);
