@@ -146,7 +146,10 @@ namespace VS802_Update
             if (!search_flag)
             {
                 search_flag = true;
-                device_search_list.Clear();                 //查询队列设备列表清零
+                lock (lock_device_search_list)
+                {
+                    device_search_list.Clear();                 //查询队列设备列表清零
+                }
                 current_search_addr = 0;                    //初始化
                 sear_addr_list = list;
                 search_dev_modle = dev_modle;
@@ -934,7 +937,10 @@ namespace VS802_Update
                 int num = RevInfoQueue.Count;
                 for (int i = 0; i < num; i++)
                 {
-                    if (RevInfoQueue[0] != null) Udp_file_Recv_deal(RevInfoQueue[0].remoteIP, RevInfoQueue[0].data, RevInfoQueue[0].len);   //回调处理数据
+                    mutex_RevInfoQueue.WaitOne();
+                    MesInfo mes_info = RevInfoQueue[0];
+                    mutex_RevInfoQueue.ReleaseMutex();
+                    if (mes_info != null) Udp_file_Recv_deal(mes_info.remoteIP, mes_info.data, mes_info.len);   //回调处理数据
                     mutex_RevInfoQueue.WaitOne();
                     RevInfoQueue.RemoveAt(0);
                     mutex_RevInfoQueue.ReleaseMutex();
@@ -949,11 +955,14 @@ namespace VS802_Update
         /// <returns></returns>
         public DEVICE_BASE_INFO device_base_info_search(string dest_ip)
         {
-            for (int i = 0; i < device_search_list.Count; i++)
+            lock (lock_device_search_list)
             {
-                if (device_search_list[i].dest_ip == dest_ip)
+                for (int i = 0; i < device_search_list.Count; i++)
                 {
-                    return device_search_list[i];
+                    if (device_search_list[i].dest_ip == dest_ip)
+                    {
+                        return device_search_list[i];
+                    }
                 }
             }
             return null;
@@ -1286,6 +1295,7 @@ namespace VS802_Update
         /// <returns></returns>
         public bool Equals(byte[] b1, byte[] b2, int len)
         {
+            if (b1 == null || b2 == null) return false;
 
             for (int i = 0; i < len; i++)
                 if (b1[i] != b2[i]) return false;//只要有一个不相等 则返回false

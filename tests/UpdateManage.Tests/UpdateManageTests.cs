@@ -95,6 +95,26 @@ namespace UpdateManage.Tests
             return finish.Task.Result;
         }
 
+        static void send_to_manage(params byte[][] packets)
+        {
+            using Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            foreach (byte[] packet in packets)
+            {
+                sender.SendTo(packet, new IPEndPoint(IPAddress.Loopback, VS802_Update.UpdateManage.COMMON_PORT));
+            }
+        }
+
+        /// <summary>
+        /// A reply of the given length and update manage command, with a cid of zeros, that no ask has sent.
+        /// </summary>
+        static byte[] unasked_reply(int len, Protocol.UPDATE_MANAGE_COMMON command)
+        {
+            byte[] reply = new byte[len];
+            reply[4] = 0x01;
+            reply[5] = (byte)command;
+            return reply;
+        }
+
         string write_file(string folder, string name, int len)
         {
             Directory.CreateDirectory(folder);
@@ -119,6 +139,8 @@ namespace UpdateManage.Tests
         {
             List<int> progress = new List<int>();
             TaskCompletionSource<List<DEVICE_BASE_INFO>> finish = new TaskCompletionSource<List<DEVICE_BASE_INFO>>();
+            send_to_manage(unasked_reply(64, Protocol.UPDATE_MANAGE_COMMON.CMD_SEARCH_REPLY));
+            Thread.Sleep(300);
             Assert.True(manage.search_device("ALL", "ALL", new List<DEVICE_ADDR> { all_devices(1) }, progress.Add, list => finish.TrySetResult(list)));
             Assert.False(manage.search_device("ALL", "ALL", new List<DEVICE_ADDR> { all_devices(1) }, null, null));
             Assert.True(finish.Task.Wait(WAIT));
@@ -148,6 +170,8 @@ namespace UpdateManage.Tests
         [Fact]
         public void Developer_control_reports_grant_refusal_and_silence()
         {
+            send_to_manage(unasked_reply(96, Protocol.UPDATE_MANAGE_COMMON.CMD_UPDATE_DEVELOPER_REPLY));
+            Thread.Sleep(300);
             Assert.True(developer("127.0.0.3", devices.dev3.addr, "123456"));
             Assert.False(developer("127.0.0.2", devices.dev2.addr, "wrong"));
 
@@ -212,13 +236,7 @@ namespace UpdateManage.Tests
             Assert.Null(Protocol.RE_BUFF_Modify_V10(new byte[4], 0));
             Assert.Equal(new byte[] { 1, 2 }, Protocol.RE_BUFF_Modify_V10(new byte[] { 1, 2, 3 }, 2));
 
-            using (Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-            {
-                IPEndPoint manage_point = new IPEndPoint(IPAddress.Loopback, VS802_Update.UpdateManage.COMMON_PORT);
-                sender.SendTo(new byte[] { 1, 2, 3 }, manage_point);
-                sender.SendTo(new byte[] { 1, 2, 3, 4, 0x09, 0x01, 0, 0 }, manage_point);
-                sender.SendTo(new byte[] { 1, 2, 3, 4, 0x01, 0x7E, 0, 0 }, manage_point);
-            }
+            send_to_manage(new byte[] { 1, 2, 3 }, new byte[] { 1, 2, 3, 4, 0x09, 0x01, 0, 0 }, new byte[] { 1, 2, 3, 4, 0x01, 0x7E, 0, 0 });
             SpinWait.SpinUntil(() => File.Exists(ManagerCenter.IO.LogWrite.log_path) && File.ReadAllText(ManagerCenter.IO.LogWrite.log_path).Contains("指令码126"), WAIT);
             Assert.Contains("指令码126", File.ReadAllText(ManagerCenter.IO.LogWrite.log_path));
             Assert.True(developer("127.0.0.2", devices.dev2.addr, "123456"));
