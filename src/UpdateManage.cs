@@ -19,7 +19,7 @@ namespace VS802_Update
         public delegate void Update_Finish_Delegate(List<DEVICE_INFO> dev_info_list, int success_count, int fail_count);
         public delegate void Update_Progress_Delegate(int progress);
         public delegate void Device_Developer_Delegate(string dest_ip, byte[] dest_addr, Protocol.DEVELOPER_CONTROL type, bool result);
-        public delegate void delegate_deal_search(MyObject o);
+        public delegate void delegate_deal_search(SearchReplyInfo o);
 
         /// <summary>
         /// 广播IP
@@ -451,7 +451,7 @@ namespace VS802_Update
                         device_info.stat = DEVICE_STATE.DEVICE_UPDATE_ING;                      //转换设备状态为 升级中
                         device_info.progress = 0;                                               //进度清0
                         DeviceTask.DEVICE_TASK_DESC task_desc = new DeviceTask.DEVICE_TASK_DESC();
-                        device_info.cid = getCid();
+                        device_info.cid = get_unique_cid();
                         task_desc.cid = device_info.cid;                                        //结构体转换设备升级任务描述符
                         task_desc.dest_addr = device_info.dest_addr;
                         task_desc.dest_ip = device_info.dest_ip;
@@ -474,7 +474,7 @@ namespace VS802_Update
                 }
             }
         }
-        private byte[] getCid()
+        private byte[] get_unique_cid()
         {
             byte[] cid = new byte[4];
             cid = Get_Cid();
@@ -664,7 +664,7 @@ namespace VS802_Update
             }
             return false;
         }
-        public class MyObject
+        public class SearchReplyInfo
         {
             public string destip;
             public byte[] buff;
@@ -679,7 +679,7 @@ namespace VS802_Update
         }
         private void deal_search(object obj)
         {
-            MyObject o = obj as MyObject;
+            SearchReplyInfo o = obj as SearchReplyInfo;
             string destip = o.destip;
             byte[] buff = o.buff;
             int len = o.len;
@@ -749,7 +749,7 @@ namespace VS802_Update
             len = buff.Length;
             if (len < 6) return;
             DeviceTask device_task;
-            FileTask task12;
+            FileTask device_file_task;
             byte[] cid = new byte[4];
             byte[] fid = new byte[2];
             DeviceTask.DEVICE_TASK_MSG task_msg = new DeviceTask.DEVICE_TASK_MSG();
@@ -760,7 +760,7 @@ namespace VS802_Update
                 switch ((Protocol.UPDATE_MANAGE_COMMON)buff[5])
                 {
                     case Protocol.UPDATE_MANAGE_COMMON.CMD_SEARCH_REPLY:// 查询应答
-                        System.Threading.ThreadPool.QueueUserWorkItem(deal_search, new MyObject() { destip = destip, buff = buff, len = len });
+                        System.Threading.ThreadPool.QueueUserWorkItem(deal_search, new SearchReplyInfo() { destip = destip, buff = buff, len = len });
                         return;
                     case Protocol.UPDATE_MANAGE_COMMON.CMD_UPDATE_DEVELOPER_REPLY:
                         if (len <= 80) return;
@@ -887,10 +887,10 @@ namespace VS802_Update
                 device_task = search_device_task_list2(cid);
                 if (device_task != null)
                 {
-                    task12 = device_task.search_file_task_list2(fid);
-                    if (task12 != null)
+                    device_file_task = device_task.search_file_task_list2(fid);
+                    if (device_file_task != null)
                     {
-                        task12.send_msg(file_task_msg);
+                        device_file_task.send_msg(file_task_msg);
                     }
                 }
                 else//升级任务列表未能检测到CID
@@ -911,14 +911,14 @@ namespace VS802_Update
         /// <param name="len"></param>
         public void Udp_Recv_Deal(string remotip, byte[] buff, int len)
         {
-            MesInfo MesInfo = new MesInfo();
-            MesInfo.data = buff;
-            MesInfo.remoteIP = remotip;
-            MesInfo.port = COMMON_PORT;
-            MesInfo.len = len;
+            MesInfo mes_info = new MesInfo();
+            mes_info.data = buff;
+            mes_info.remoteIP = remotip;
+            mes_info.port = COMMON_PORT;
+            mes_info.len = len;
 
             mutex_RevInfoQueue.WaitOne();
-            RevInfoQueue.Add(MesInfo);
+            RevInfoQueue.Add(mes_info);
             mutex_RevInfoQueue.ReleaseMutex();
 
             autoreset.Set();
@@ -1321,9 +1321,9 @@ namespace VS802_Update
         public byte[] Get_fid()
         {
             string[] guids = Guid.NewGuid().ToString().Split('-');
-            ushort cidV = ushort.Parse(guids[1], System.Globalization.NumberStyles.AllowHexSpecifier);
-            byte[] cid = BitConverter.GetBytes(cidV);
-            return cid;
+            ushort fidV = ushort.Parse(guids[1], System.Globalization.NumberStyles.AllowHexSpecifier);
+            byte[] fid = BitConverter.GetBytes(fidV);
+            return fid;
         }
 
         private string Get_SDP_value(string src_str, string search_str)
