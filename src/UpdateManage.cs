@@ -476,8 +476,7 @@ namespace VS802_Update
         }
         private byte[] get_unique_cid()
         {
-            byte[] cid = new byte[4];
-            cid = Get_Cid();
+            byte[] cid = Get_Cid();
             while (search_device_task_cid_exist(cid))
             {
                 cid = Get_Cid();
@@ -688,7 +687,6 @@ namespace VS802_Update
                 return;
             }
             byte[] cid = new byte[4];
-            byte[] fid = new byte[2];
             Array.Copy(buff, 0, cid, 0, 4);
             if (Equals(cid, search_cid, 4))
             {                                                   //比较CID
@@ -1328,8 +1326,7 @@ namespace VS802_Update
 
         private string Get_SDP_value(string src_str, string search_str)
         {
-            bool a = src_str.Contains(search_str);
-            if (a == true)
+            if (src_str.Contains(search_str))
             {
                 string[] temp = src_str.Split('\n');
                 for (int i = 0; i < temp.Length; i++)
