@@ -101,14 +101,14 @@ namespace VS802_Update
             DealRevMesInfo.Start();//广播搜索处理线程开启
             this.local_ip = local_ip;                                                      //本机IP
             udp_connect = new Udp_Connect(local_ip, UpdateManage.COMMON_PORT);           //UDP初始化
-            //UDP数据回调函
+            //UDP数据回调函数
             udp_connect.udp_recv_delegate = new Udp_Connect.Udp_Recv_Delegate(Udp_Recv_Deal);
             //UDP接收处理线程开启
             udp_connect.start_recv();
         }
 
         /// <summary>
-        //设置本机IP并重启UDP
+        /// 设置本机IP并重启UDP
         /// </summary>
         /// <param name="ip"></param>
         public void set_local_ip(string ip)
@@ -121,18 +121,11 @@ namespace VS802_Update
             udp_connect = new Udp_Connect(local_ip, UpdateManage.COMMON_PORT);   //UDP初始化
             //UDP数据回调函数
             udp_connect.udp_recv_delegate = new Udp_Connect.Udp_Recv_Delegate(Udp_Recv_Deal);
-            //UDP接收处理线程开1启
+            //UDP接收处理线程开启
             udp_connect.start_recv();
         }
 
         public static int COMMON_PORT = 16802;
-
-
-        //------------------1---------------------
-        //1搜索设备
-        //1.1  设备搜索
-        //1.2  搜索设备响应
-        //------------------1---------------------
 
         /// <summary>
         /// 查找设备
@@ -327,7 +320,7 @@ namespace VS802_Update
         }
 
         /// <summary>
-        /// //开发者控制超时回调函数
+        /// 开发者控制超时回调函数
         /// </summary>
         /// <param name="sendtime"></param>
         private void Device_Developer_Ask_Delegate(int sendtime)
